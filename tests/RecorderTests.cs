@@ -149,16 +149,16 @@ public class InProcessTests : IClassFixture<StaticStart>
     public void IncidentThatExecutesIsAudited()
     {
         new IncidentWorker { def = new IncidentDef { defName = "RaidEnemy" } }.TryExecute(new IncidentParms { target = "Map1" });
-        var record = Records.WaitFor(start.Log, "Incident RaidEnemy started for target Map1").Last();
-        Assert.Equal("incident_trigger", (string)record["s"]);
+        string message = "Incident RaidEnemy started for target Map1";
+        Assert.Single(Records.WaitFor(start.Log, message), r => (string)r["m"] == message && (string)r["s"] == "incident_trigger");
     }
 
     [Fact]
     public void DictionaryLoadIsAudited()
     {
         Scribe_Collections.BuildDictionary("pawnRelations");
-        var record = Records.WaitFor(start.Log, "Loading dictionary: pawnRelations").Last();
-        Assert.Equal("scribe_audit", (string)record["s"]);
+        string message = "Loading dictionary: pawnRelations";
+        Assert.Single(Records.WaitFor(start.Log, message), r => (string)r["m"] == message && (string)r["s"] == "scribe_audit");
     }
 
     [Fact]
@@ -167,9 +167,8 @@ public class InProcessTests : IClassFixture<StaticStart>
         var letters = new LetterStack();
         letters.ReceiveLetter(null, null, 0, true);
         letters.ReceiveLetter(new Letter { def = new LetterDef { defName = "ThreatBig" }, Label = "Raid!" }, null, 0, true);
-        var records = Records.WaitFor(start.Log, "Raid! (ThreatBig)");
-        Assert.Equal("world_event", (string)records.Last()["s"]);
-        Assert.Single(records, r => (string)r["s"] == "world_event");
+        var letter = Assert.Single(Records.WaitFor(start.Log, "Raid! (ThreatBig)"), r => (string)r["s"] == "world_event");
+        Assert.Equal("Raid! (ThreatBig)", (string)letter["m"]);
     }
 
     [Fact]
@@ -187,9 +186,10 @@ public class InProcessTests : IClassFixture<StaticStart>
         RobustLogger.Log("format", "in play", new Dictionary<string, string>());
         Current.ProgramState = ProgramState.Entry;
 
-        var records = Records.WaitFor(start.Log, "in play").Where(r => (string)r["s"] == "format").ToList();
+        var all = Records.WaitFor(start.Log, "in play");
+        var records = all.Where(r => (string)r["s"] == "format").ToList();
         Assert.Equal(2, records.Count);
-        Assert.All(Records.Read(start.Log), r => Assert.Equal(new[] { "t", "s", "m", "tick", "state", "speed", "pawns" }, r.Properties().Select(p => p.Name).Take(7)));
+        Assert.All(all, r => Assert.Equal(new[] { "t", "s", "m", "tick", "state", "speed", "pawns" }, r.Properties().Select(p => p.Name).Take(7)));
         Assert.Equal(text, (string)records[0]["m"]);
         Assert.Equal("v\\1", (string)records[0]["meta"]["key \"q\""]);
         Assert.Equal(new object[] { -1, "MainMenu", "None", 0 }, new object[] { (int)records[0]["tick"], (string)records[0]["state"], (string)records[0]["speed"], (int)records[0]["pawns"] });

@@ -64,8 +64,8 @@ namespace WorldBreakRecorder
                     if (buildDict != null) {
                         harmony.Patch(buildDict, prefix: new HarmonyMethod(typeof(RecorderCore), nameof(Prefix_ScribeAudit)));
                     }
-                } catch (Exception tex) {
-                    RobustLogger.Log("warning", "Scribe_Collections.BuildDictionary patching skipped: " + tex.Message);
+                } catch (Exception ex) {
+                    RobustLogger.Log("warning", "Scribe_Collections.BuildDictionary patching skipped: " + ex.Message);
                 }
 
                 TelemetryModule.Patch(harmony);

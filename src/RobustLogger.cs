@@ -9,13 +9,11 @@
  */
 using System;
 using System.IO;
-using System.Collections.Concurrent;
 using System.Threading;
 using Verse;
 using System.Text;
 using System.Collections.Generic;
 using RimWorld;
-using System.Linq;
 
 namespace WorldBreakRecorder
 {

@@ -171,8 +171,7 @@ namespace WorldBreakRecorder
                     // a failed write are dropped without any message.
                     try { 
                         RotateIfNeeded(); 
-                        string blob = string.Join("", batch.ToArray());
-                        File.AppendAllText(_logPath, blob); 
+                        File.AppendAllText(_logPath, string.Join("", batch));
                     } catch { }
                     batch.Clear();
                 }
